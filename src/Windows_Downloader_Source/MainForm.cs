@@ -40,7 +40,7 @@ namespace Downloader
 
         public static string FullPathToExe = Assembly.GetExecutingAssembly().Location;
         public static string ExeDirectory = Path.GetDirectoryName(FullPathToExe);
-        public static string InstallDirectory = ExeDirectory + @"\..\";
+        public static string InstallDirectory = Path.Combine(ExeDirectory, "..") + Path.DirectorySeparatorChar;
 
         public static string proxySettingsFile = "";
         public static string proxyAddress = "";
@@ -335,8 +335,8 @@ namespace Downloader
         {
             UTF8Encoding encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true, throwOnInvalidBytes: true);
 
-            byte[] cfileArray = encoding.GetBytes(file);
-            byte[] clocationArray = encoding.GetBytes(location);
+            byte[] cfileArray = encoding.GetBytes(file + "\0");
+            byte[] clocationArray = encoding.GetBytes(location + "\0");
 
             IntPtr result;
             if (Environment.Is64BitProcess)
@@ -425,13 +425,18 @@ namespace Downloader
                 this.singlePackageInstallWorker.Dispose();
                 this.singlePackageInstallWorker = null;
             }
+
+            if (quitWhenFinished)
+            {
+                Close();
+            }
         }
 
         private string GetProxyFilePath()
         {
             try
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Dormebex\\Sollavex\\VWProxy.txt";
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dormebex", "Sollavex", "VWProxy.txt");
             }
             catch (Exception)
             {
@@ -720,7 +725,7 @@ namespace Downloader
             XmlDocument doc = new XmlDocument();
 
             // grab LocStrings from the .vwstrings file
-            ReadVWStrings(ExeDirectory + @"\PackageManager.vwstrings");
+            ReadVWStrings(Path.Combine(ExeDirectory, "PackageManager.vwstrings"));
 
             //Set localized Strings...
             this.Text = LocStrings["TitleBarText"];

@@ -229,7 +229,7 @@ namespace Downloader
 		public void DownloadAndDisplayImage(String fileName)
 		{
 			string downloadString = MainForm.Url + "/" + fileName;
-			downloadedImageFilename = Path.GetTempPath() + MainForm.sessionGUID + "\\" + fileName;
+			downloadedImageFilename = Path.Combine(Path.GetTempPath(), MainForm.sessionGUID, fileName);
 			if (System.IO.File.Exists(downloadedImageFilename))
 			{
 				System.IO.File.Delete(downloadedImageFilename);
@@ -247,7 +247,7 @@ namespace Downloader
 
 		public void DisplayLocalImage(String fileName)
 		{
-			string destImage = MainForm.LocalFolder + "\\" + fileName;
+			string destImage = Path.Combine(MainForm.LocalFolder, fileName);
 			if (File.Exists(destImage))
 			{
 				PackageImage = destImage;
@@ -281,9 +281,10 @@ namespace Downloader
 		{
 			if (MainForm.LocalFolder != "")
 			{
-				string destGet = MainForm.LocalFolder + @"\" + this.FileName;
+				string destGet = Path.Combine(MainForm.LocalFolder, this.FileName);
 				tempFileName = destGet;
 				
+				worker = new BackgroundWorker();
 				worker.WorkerReportsProgress = true;
 				worker.DoWork += new DoWorkEventHandler(backgroundWorker_DoWork);
 				worker.ProgressChanged += new ProgressChangedEventHandler(backgroundWorker1_ProgressChanged);
@@ -301,7 +302,7 @@ namespace Downloader
 				// Build a unique temp file name
 				Guid tempGUID = Guid.NewGuid();
 				string tempGUIDString = tempGUID.ToString("N");
-				tempFileName = Path.GetTempPath() + MainForm.sessionGUID + "\\" + tempGUIDString + "_" + this.FileName + ".tmp";
+				tempFileName = Path.Combine(Path.GetTempPath(), MainForm.sessionGUID, tempGUIDString + "_" + this.FileName + ".tmp");
 				if (System.IO.File.Exists(tempFileName))
 				{
 					System.IO.File.Delete(tempFileName);
@@ -330,6 +331,7 @@ namespace Downloader
 		{
 			if (e.Error == null && !e.Cancelled)
 			{
+				worker = new BackgroundWorker();
 				worker.WorkerReportsProgress = true;
 				worker.DoWork += new DoWorkEventHandler(backgroundWorker_DoWork);
 				worker.ProgressChanged += new ProgressChangedEventHandler(backgroundWorker1_ProgressChanged);
@@ -439,6 +441,7 @@ namespace Downloader
 			// packageImage
 			// 
 			this.packageImage.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
+			this.packageImage.WaitOnLoad = true;
 			this.packageImage.ImageLocation = "intro.png";
 			this.packageImage.Location = new System.Drawing.Point(3, 14);
 			this.packageImage.Name = "packageImage";

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
-using JsonManager;
+using static Downloader.JsonManager;
 using System.Security.Cryptography;
 using System.IO;
 
@@ -156,7 +156,7 @@ namespace Downloader
 			foreach (string fn in this.Filenames)
 			{
 				++idx;
-				string destFilePath = "..\\" + fn;
+				string destFilePath = Path.Combine("..", fn);
 
 				if(File.Exists(destFilePath))
 				{
