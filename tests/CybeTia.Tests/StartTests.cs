@@ -1,0 +1,58 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Downloader;
+using Xunit;
+
+namespace CybeTia.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void MainWindowShowsTheTextsOfTheStringsFile()
+        {
+            Ui.Run(() =>
+            {
+                string dir = Ui.NewFolder();
+                File.WriteAllText(Path.Combine(dir, "manifest.json"), "{\"individual\":{}}");
+                var form = Ui.Start(null, new[] { "-f", "1F", "-j", dir });
+
+                Assert.Equal("Sollavex 2015 Package Manager", form.Text);
+                Assert.Equal("Status: Idle", Ui.Text(form, "GlobalStatus"));
+                Assert.Equal("Direct Install", form.MainMenuStrip.Items[0].Text);
+                Assert.Equal("Sollavex 2015 Package Manager", form.notifyIcon1.Text);
+                Assert.True(form.notifyIcon1.Visible);
+                Assert.Empty(Ui.Dialogs);
+            });
+        }
+
+        [Fact]
+        public void WithoutFlagsAndSerialTheProgramSaysSoAndExits()
+        {
+            // The licence check: the program itself, started without -f, no serial registered.
+            string exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "CybeTia.exe");
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
+            using (var program = Process.Start(start))
+            {
+                string window = "";
+                for (int i = 0; i < 300 && window == "" && !program.HasExited; i++)
+                {
+                    Thread.Sleep(100);
+                    window = Xdotool("search --sync --onlyvisible --name ^Alert$").Trim();
+                }
+                Assert.NotEqual("", window);
+                Xdotool("key --window " + window.Split('\n')[0] + " Return");
+                Assert.True(program.WaitForExit(20000));
+            }
+        }
+
+        static string Xdotool(string args)
+        {
+            var p = Process.Start(new ProcessStartInfo("timeout", "2 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+    }
+}
