@@ -920,6 +920,7 @@ namespace Downloader
             // show the app again when people double left-click the taskbar icon.
 
             WindowState = FormWindowState.Normal;
+            Activate();
         }
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)

@@ -21,10 +21,9 @@ namespace CybeTia.Tests
         {
             using (var server = new Server(Ui.Catalog))
             {
-                server.Texts["/balancer"] = server.Url;
                 Ui.Run(() =>
                 {
-                    var form = Ui.Start(new Dictionary<string, string> { { "LoadBalancerURL", server.Url + "/balancer" } }, new[] { "-f", "1F" });
+                    var form = Ui.Start(Ui.Balanced(server), new[] { "-f", "1F" });
 
                     Assert.Equal(new[] { "Uncategorized", "Libraries", "Entertainment" }, Headers(form));
                     Assert.Equal(Shown1F, Ui.Titles(form));
@@ -83,12 +82,11 @@ namespace CybeTia.Tests
         {
             using (var server = new Server(Ui.Catalog))
             {
-                server.Texts["/balancer"] = "http://127.0.0.1:1";
                 Ui.Answers.Enqueue("Yes");
                 Ui.Answers.Enqueue("No");
                 Ui.Run(() =>
                 {
-                    var form = Ui.Start(new Dictionary<string, string> { { "LoadBalancerURL", server.Url + "/balancer" } }, new[] { "-f", "1F" });
+                    var form = Ui.Start(Ui.Balanced(server, "http://127.0.0.1:1"), new[] { "-f", "1F" });
 
                     Assert.Equal(2, Ui.Dialogs.Count(d => d == "Content server unreachable: The list of packages could not be loaded. Try again?"));
                     Assert.Equal("Status: Disconnected", Ui.Text(form, "GlobalStatus"));
@@ -117,12 +115,13 @@ namespace CybeTia.Tests
             // Requests to this machine never take a proxy, so the catalog is asked for under a name only the proxy knows.
             using (var proxy = new Server(Ui.Catalog))
             {
-                proxy.Texts["/balancer"] = "http://catalog.test";
                 string file = Path.Combine(Ui.NewFolder(), "VWProxy.txt");
                 File.WriteAllLines(file, new[] { "# proxy", "address 127.0.0.1", "port " + new Uri(proxy.Url).Port, "username user", "password secret", "proxytype http" });
                 Ui.Run(() =>
                 {
-                    var form = Ui.Start(new Dictionary<string, string> { { "ProxyFile", file }, { "LoadBalancerURL", proxy.Url + "/balancer" } }, new[] { "-f", "1F" });
+                    var settings = Ui.Balanced(proxy, "http://catalog.test");
+                    settings.Add("ProxyFile", file);
+                    var form = Ui.Start(settings, new[] { "-f", "1F" });
 
                     Assert.Equal(Shown1F, Ui.Titles(form));
                     Assert.Contains(proxy.Requests, r => r.StartsWith("GET http://catalog.test/manifest.json "));

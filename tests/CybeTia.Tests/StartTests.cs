@@ -39,20 +39,12 @@ namespace CybeTia.Tests
                 for (int i = 0; i < 300 && window == "" && !program.HasExited; i++)
                 {
                     Thread.Sleep(100);
-                    window = Xdotool("search --sync --onlyvisible --name ^Alert$").Trim();
+                    window = Ui.Xdotool("search --sync --onlyvisible --name ^Alert$").Trim();
                 }
                 Assert.NotEqual("", window);
-                Xdotool("key --window " + window.Split('\n')[0] + " Return");
+                Ui.Xdotool("key --window " + window.Split('\n')[0] + " Return");
                 Assert.True(program.WaitForExit(20000));
             }
-        }
-
-        static string Xdotool(string args)
-        {
-            var p = Process.Start(new ProcessStartInfo("timeout", "2 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
         }
     }
 }

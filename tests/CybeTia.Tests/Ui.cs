@@ -23,6 +23,7 @@ namespace CybeTia.Tests
         public static readonly string Catalog = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/catalog"));
         public static readonly Queue<string> Answers = new Queue<string>();
         public static readonly List<string> Dialogs = new List<string>();
+        public static Action<Form> OnModal;  // run once with the next modal form of the program
 
         // One UI thread for every test: Mono posts the completions of asynchronous work to the first thread that made controls.
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
@@ -60,6 +61,12 @@ namespace CybeTia.Tests
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (text == null && f.Modal && f.Visible && OnModal != null)
+                {
+                    var action = OnModal;
+                    OnModal = null;
+                    action(f);
+                }
                 if (text == null || !f.Visible) continue;
                 Dialogs.Add(f.Text + ": " + text.GetValue(f));
                 string answer = Answers.Count > 0 ? Answers.Dequeue() : "OK";
@@ -83,6 +90,22 @@ namespace CybeTia.Tests
         // Packages named in installed are installed first, by the program's installer.
         public static MainForm Start(Dictionary<string, string> settings, string[] args, params string[] installed)
         {
+            Reset(settings, installed);
+            var form = new MainForm(args);
+            form.Show();
+            Until(() => All<AggregateButton>(form).Any() || form.IsDisposed);
+            return form;
+        }
+
+        // Settings whose LoadBalancerURL, served by server, answers with url (else the server's own URL).
+        public static Dictionary<string, string> Balanced(Server server, string url = null)
+        {
+            server.Texts["/balancer"] = url ?? server.Url;
+            return new Dictionary<string, string> { { "LoadBalancerURL", server.Url + "/balancer" } };
+        }
+
+        public static void Reset(Dictionary<string, string> settings, params string[] installed)
+        {
             MainForm.LocStrings.Clear();
             foreach (var kv in settings ?? new Dictionary<string, string>()) MainForm.LocStrings.Add(kv.Key, kv.Value);
             MainForm.queuedInstalls.Clear();
@@ -95,10 +118,6 @@ namespace CybeTia.Tests
             MainForm.InstallDirectory = NewFolder() + Path.DirectorySeparatorChar;
             foreach (string name in installed) MainForm.InstallPackage(Path.Combine(Catalog, name + ".vpkg"), MainForm.InstallDirectory, p => IntPtr.Zero);
             Dialogs.Clear();
-            var form = new MainForm(args);
-            form.Show();
-            Until(() => All<AggregateButton>(form).Any() || form.IsDisposed || MainForm.vpkgMode);
-            return form;
         }
 
         public static string NewFolder()
@@ -123,18 +142,45 @@ namespace CybeTia.Tests
 
         public static List<string> Titles(MainForm form) => Packages(form).Select(c => c.Title).ToList();
 
+        public static string Md5(byte[] bytes) => string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(bytes).Select(b => b.ToString("x2")));
+
+        public static void AssertInstalled(ContentControl cc)
+        {
+            Xunit.Assert.Equal(ContentControl.ContentStatus.Available, cc.Status);
+            Xunit.Assert.Equal("Status: Installed", Text(cc, "StatusLabel"));
+            foreach (var file in cc.FileInfo)
+            {
+                byte[] bytes = File.ReadAllBytes(MainForm.InstallDirectory + file.FileName);
+                Xunit.Assert.Equal(file.Size, bytes.Length);
+                Xunit.Assert.Equal(file.Md5, Md5(bytes));
+            }
+        }
+
+        public static string Xdotool(string args)
+        {
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("timeout", "2 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output.Trim();
+        }
+
+        public static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+
         public static object Call(object target, string method, params object[] args) =>
             target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(target, args);
     }
 
     // A small HTTP server on 127.0.0.1 that serves a folder; requests in proxy form
-    // (GET http://host/path) are answered from the same folder. Every request line is kept.
+    // (GET http://host/path) are answered from the same folder; the path in Slow is answered
+    // three seconds late. Every request line is kept.
     sealed class Server : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly string root;
         public readonly List<string> Requests = new List<string>();
         public readonly Dictionary<string, string> Texts = new Dictionary<string, string>();
+        public string Slow = "";
 
         public Server(string root)
         {
@@ -147,11 +193,13 @@ namespace CybeTia.Tests
 
         void Serve()
         {
-            try
+            while (true)
             {
-                while (true)
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); } catch (Exception) { return; }
+                try
                 {
-                    using (var client = listener.AcceptTcpClient())
+                    using (client)
                     using (var stream = client.GetStream())
                     {
                         var reader = new StreamReader(stream, Encoding.ASCII);
@@ -160,6 +208,7 @@ namespace CybeTia.Tests
                         lock (Requests) Requests.Add(request);
                         string path = Uri.UnescapeDataString(request.Split(' ')[1]);
                         if (path.StartsWith("http://")) path = path.Substring(path.IndexOf('/', 7));
+                        if (path == Slow) Thread.Sleep(3000);
                         string file = Path.Combine(root, path.TrimStart('/'));
                         byte[] body = Texts.ContainsKey(path) ? Encoding.UTF8.GetBytes(Texts[path]) : File.Exists(file) ? File.ReadAllBytes(file) : null;
                         string head = body == null ? "HTTP/1.0 404 Not Found\r\nContent-Length: 0\r\n\r\n"
@@ -168,8 +217,8 @@ namespace CybeTia.Tests
                         if (body != null) stream.Write(body, 0, body.Length);
                     }
                 }
+                catch (Exception) { }
             }
-            catch (Exception) { }
         }
 
         public void Dispose() => listener.Stop();
