@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Downloader;
 using Xunit;
 
@@ -47,7 +46,7 @@ namespace CybeTia.Tests
                     windows.InstallButton.PerformClick();
                     doors.InstallButton.PerformClick();
                     Assert.Equal(ContentControl.ContentStatus.Queued, doors.Status);
-                    ((Button)windows.Controls.Find("CancelButton", true)[0]).PerformClick();
+                    Ui.Click(windows, "CancelButton");
 
                     Assert.True(Ui.Until(() => doors.Status == ContentControl.ContentStatus.Available));
                     Assert.Equal(ContentControl.ContentStatus.NotAvailable, windows.Status);

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -10,8 +9,6 @@ namespace CybeTia.Tests
 {
     public class LocalTests
     {
-        static void Click(Control form, string button) => ((Button)form.Controls.Find(button, true)[0]).PerformClick();
-
         [Fact]
         public void InfoFormChecksMd5sCopiesAndReinstallsOnce()
         {
@@ -35,22 +32,22 @@ namespace CybeTia.Tests
                     Func<string> rows = () => string.Join("|", list.Items.Cast<ListViewItem>().Select(i => i.SubItems[3].Text + " " + i.ForeColor.Name));
                     Assert.Equal(2, rows().Split('|').Count(r => r.StartsWith("Unknown ")));
                     File.Delete(readme);
-                    Click(info, "md5Button");
+                    Ui.Click(info, "md5Button");
                     Assert.Equal(doors.FileInfo[0].Md5 + " Green|File not found Red", rows());
                     File.WriteAllText(readme, "too short");
                     File.WriteAllText(styles, new string('x', doors.FileInfo[0].Size));
-                    Click(info, "md5Button");
+                    Ui.Click(info, "md5Button");
                     Assert.Equal(Ui.Md5(File.ReadAllBytes(styles)) + " Red|Size differs Red", rows());
                     Environment.CurrentDirectory = cwd;
 
-                    Click(info, "CopyButton");
+                    Ui.Click(info, "CopyButton");
                     Assert.StartsWith("File\tSize\tMD5\tLocal MD5\t\nLibraries/Doors/Door Styles.vwx\t165000\t", Clipboard.GetText());
                     Assert.Equal("The package information has been copied to the clipboard.", Ui.Dialogs.Last().Split(new[] { ": " }, 2, StringSplitOptions.None)[1]);
                     info.Close();
 
                     // Reinstall from the context menu, with another install queued behind it
                     Ui.Answers.Enqueue("Yes");
-                    Ui.OnModal = f => f.BeginInvoke((Action)(() => Click(f, "reinstallButton")));
+                    Ui.OnModal = f => f.BeginInvoke((Action)(() => Ui.Click(f, "reinstallButton")));
                     doors.ContextMenu.MenuItems[0].PerformClick();
                     windows.InstallButton.PerformClick();
                     Assert.True(Ui.Until(() => doors.Status == ContentControl.ContentStatus.Available));

@@ -136,6 +136,8 @@ namespace CybeTia.Tests
             }
         }
 
+        public static void Click(Control root, string button) => ((Button)root.Controls.Find(button, true)[0]).PerformClick();
+
         public static string Text(Control root, string name) => root.Controls.Find(name, true)[0].Text;
 
         public static List<ContentControl> Packages(MainForm form) => All<ContentControl>(form).ToList();
