@@ -10,7 +10,9 @@ namespace Downloader
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm(args));
+            MainForm form = new MainForm(args);
+            Application.Run(form);
+            form.notifyIcon1.Dispose();
         }
     }
 }

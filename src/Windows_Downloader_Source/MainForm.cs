@@ -490,6 +490,7 @@ namespace Downloader
                     else
                     {
                         // Console app
+                        notifyIcon1.Dispose();
                         System.Environment.Exit(1);
                     }
                     return;
