@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using Downloader;
 using Xunit;
 
@@ -19,6 +21,13 @@ namespace CybeTia.Tests
                     var form = Ui.Start(Ui.Balanced(server), new[] { "-f", "1F" });
                     var doors = Ui.Packages(form)[2];
 
+                    server.Texts["/doors.vpkg"] = "not a zip archive";
+                    doors.InstallButton.PerformClick();
+                    Assert.True(Ui.Until(() => MainForm.currentInstall == null));
+                    Assert.True(doors.Status == ContentControl.ContentStatus.NotAvailable && doors.InstallButton.Visible);
+                    Assert.Equal("", form.notifyIcon1.BalloonTipText);
+                    server.Texts.Remove("/doors.vpkg");
+
                     doors.InstallButton.PerformClick();
                     Assert.Equal(ContentControl.ContentStatus.Downloading, doors.Status);
                     Assert.Equal("Status: Downloading... ", Ui.Text(form, "GlobalStatus"));
@@ -28,6 +37,10 @@ namespace CybeTia.Tests
                     Assert.Contains("GET /doors.vpkg HTTP/1.0", server.Requests);
                     Assert.Equal("Door Library has been installed", form.notifyIcon1.BalloonTipText);
                     Assert.Equal("Status: Idle", Ui.Text(form, "GlobalStatus"));
+
+                    var unknownSize = Activator.CreateInstance(typeof(DownloadProgressChangedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 0, null, 4096L, -1L }, null);
+                    Ui.Call(doors, "webClient_DownloadProgressChanged", null, unknownSize);
+                    Assert.Equal(0, doors.progressBar.Value);
                 });
             }
         }

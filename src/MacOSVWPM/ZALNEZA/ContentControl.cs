@@ -322,9 +322,9 @@ namespace Downloader
 
 		void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
 		{
-			progressBar.Maximum = (Int32)e.TotalBytesToReceive;
+			progressBar.Maximum = 100;
 			progressBar.Minimum = 0;
-			progressBar.Value = (Int32)e.BytesReceived;
+			progressBar.Value = e.ProgressPercentage;
 		}
 
 		void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
@@ -363,13 +363,14 @@ namespace Downloader
 
 		void backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
-			MainForm.InstallPackage(tempFileName, MainForm.InstallDirectory, new MainForm.ProgressUpdateDelegate(this.UpdateInstallProgress));
+			e.Result = MainForm.InstallPackage(tempFileName, MainForm.InstallDirectory, new MainForm.ProgressUpdateDelegate(this.UpdateInstallProgress));
 		}
 
 		void backgroundWorker_Completed(object sender, RunWorkerCompletedEventArgs e)
 		{
-			Status = ContentStatus.Available;
-			MainForm.NotifyInstallFinished(this, true);
+			bool installed = e.Error == null && (int)e.Result == 0;
+			Status = installed ? ContentStatus.Available : ContentStatus.NotAvailable;
+			MainForm.NotifyInstallFinished(this, installed);
 		}
 
 		private void CancelButton_Click(object sender, EventArgs e)
