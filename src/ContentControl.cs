@@ -223,7 +223,7 @@ namespace Downloader
 		public IntPtr UpdateInstallProgress(IntPtr progress)
 		{
 			this.worker.ReportProgress((Int32)progress);
-			return (IntPtr)(0);
+			return IntPtr.Zero;
 		}
 
 		public void DownloadAndDisplayImage(String fileName)

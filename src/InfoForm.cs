@@ -65,7 +65,7 @@ namespace Downloader
 				idx++;
 			}
 			//resize the columns as needed.
-			for (Int32 idx2 = 0; idx2 < 4; ++idx2)
+			for (Int32 idx2 = 0; idx2 < fileList.Columns.Count; ++idx2)
 				fileList.Columns[idx2].Width = -1; //auto-sizes the column to fit its contents (-2 auto-sizes to fit the header text)
 		}
 

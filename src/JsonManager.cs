@@ -131,8 +131,6 @@ namespace Downloader
                     string pflags = root.Value.components;
                     if (pflags != null && EvaluateProductFlags(productFlags, pflags))
                     {
-                        var token = (JToken)root.Value;
-
                         string sname = (string)root.Value.displaycategory;
 
                         if (sname == null)
@@ -175,7 +173,7 @@ namespace Downloader
             int KB = in_size / 1024;
             String[] sizes = { "KB", "MB", "GB", "TB", "PB", "EB", "ZB", "YB" };
             int order = (int)Math.Floor(Math.Log(KB, 1024));
-            double sz = Math.Pow(1024, (double)order);
+            double sz = Math.Pow(1024, order);
             double num = Math.Round(KB / sz, 2);
 
             if (num > 0d)

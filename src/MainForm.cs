@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using System.Xml;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -722,8 +721,6 @@ namespace Downloader
 
             Cursor.Current = Cursors.WaitCursor;
             Cursor.Show();
-
-            XmlDocument doc = new XmlDocument();
 
             // grab LocStrings from the .vwstrings file
             ReadVWStrings(Path.Combine(ExeDirectory, "PackageManager.vwstrings"));
