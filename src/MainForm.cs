@@ -570,8 +570,8 @@ namespace Downloader
             // beginning of non-vpkg mode operations
 
             dynamic r = null;
-            bool bquit = true;
-            while (bquit && r == null)
+            bool bRetry = true;
+            while (bRetry && r == null)
             {
 
                 if (LocalFolder != "")
@@ -588,7 +588,7 @@ namespace Downloader
                     string caption = LocStrings["Error_NoJSON_Title"];
                     if (MessageBox.Show(LocStrings["Error_NoJSON"], caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
                     {
-                        bquit = false;
+                        bRetry = false;
                         disconnectedMode = true;
                     }
                 }
