@@ -42,7 +42,9 @@ namespace CybeTia.Tests
                     window = Ui.Xdotool("search --sync --onlyvisible --name ^Alert$").Trim();
                 }
                 Assert.NotEqual("", window);
-                Ui.Xdotool("key --window " + window.Split('\n')[0] + " Return");
+                // activated, so that xdotool sends both press and release to the server: a release sent to the
+                // closed window would leave Return held down for every later dialog
+                Ui.Xdotool("windowactivate --sync " + window.Split('\n')[0] + " key Return");
                 Assert.True(program.WaitForExit(20000));
             }
         }
