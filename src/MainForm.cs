@@ -399,6 +399,7 @@ namespace Downloader
         private void installSinglePackage_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
             localInstallForm.Hide();
+            localInstallForm.DialogResult = DialogResult.Cancel; // ends the dialog as Hide does on Windows; Mono re-enables the main window only then
 
             string theTemplateText = LocStrings["SinglePackageSummaryWin"];
             MessageBox.Show(this, string.Format(theTemplateText, successfullyInstalledPackages, packageFiles.Length));

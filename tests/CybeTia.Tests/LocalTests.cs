@@ -73,7 +73,7 @@ namespace CybeTia.Tests
                 Assert.Equal(new[] { ": Package not found: " + missing, ": 2 of 3 packages installed" }, Ui.Dialogs);
                 Assert.Equal("Installing package 2 of 3", Ui.Field<LocalInstallForm>(form, "localInstallForm").InstallLabel.Text);
                 Assert.True(File.Exists(MainForm.InstallDirectory + "Libraries/Windows/Window Styles.vwx"));
-                Assert.True(form.Visible);
+                Assert.True(form.Visible && form.Enabled);
             });
         }
 
@@ -84,13 +84,10 @@ namespace CybeTia.Tests
             {
                 Ui.Reset(null);
                 string[] files = { Path.Combine(Ui.Catalog, "doors.vpkg"), Path.Combine(Ui.Catalog, "samples.vpkg") };
-                var form = new MainForm(files);
-                Ui.Call(form, "MainForm_Load", form, EventArgs.Empty);
+                // shown as the program shows it, behind the serial check: MainForm_Show hides it and installs
+                var form = new MainForm(files) { passedProductFlags = true };
+                form.Show();
                 Assert.True(MainForm.vpkgMode);
-                // MainForm_Show's vpkg branch, behind the serial check
-                form.packageFiles = files;
-                Ui.Call(form, "InstallLocalPackages", true);
-
                 Assert.Equal(new[] { ": 2 of 2 packages installed" }, Ui.Dialogs);
                 Assert.True(File.Exists(MainForm.InstallDirectory + "Samples/Sample House.vwx"));
                 Assert.True(form.IsDisposed);
