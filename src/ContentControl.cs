@@ -322,9 +322,7 @@ namespace Downloader
 
 		void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
 		{
-			progressBar.Maximum = 100;
-			progressBar.Minimum = 0;
-			progressBar.Value = e.ProgressPercentage;
+			backgroundWorker1_ProgressChanged(sender, e);
 		}
 
 		void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
